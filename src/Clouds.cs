@@ -1,5 +1,4 @@
 using Chilkat;
-using Connector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;

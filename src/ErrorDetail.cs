@@ -52,6 +52,10 @@ namespace Clouds
         }
     }
 
+    public class CTokenAuth
+    {
+    }
+
     /// <summary>
     /// Per-application collection state, including the next-page token used to resume paging.
     /// </summary>
