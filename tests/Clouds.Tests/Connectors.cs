@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ConnectorInterfaces;
 using Microsoft.Win32;
 using Xunit;
@@ -48,7 +49,7 @@ namespace Clouds.Tests
 
             Assert.Equal(error, connector.ErrorString);
             Assert.Equal(new[] { connector.ComponentName }, stops);
-            Assert.Matches(@"^Data Collection failed on : \d\d/\d\d/\d{4} \d\d:\d\d:\d\d\.\n Reason : " + System.Text.RegularExpressions.Regex.Escape(reason) + "$",
+            Assert.Matches(@"^Data Collection failed on : \d\d/\d\d/\d{4} \d\d:\d\d:\d\d\.\n Reason : " + Regex.Escape(reason) + "$",
                 TakeStatus(connector.ComponentName, componentType, "AG_COMM", connector.ComponentName));
         }
 
