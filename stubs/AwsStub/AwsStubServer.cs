@@ -272,8 +272,9 @@ namespace AwsStub
             }
             int maxKeys = int.Parse(query["max-keys"] ?? "1000");
 
-            IEnumerable<FileSystemInfo> entries = new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories)
-                .Concat<FileSystemInfo>(new DirectoryInfo(folder).GetDirectories("*", SearchOption.AllDirectories)
+            DirectoryInfo bucketFolder = new DirectoryInfo(folder);
+            IEnumerable<FileSystemInfo> entries = bucketFolder.GetFiles("*", SearchOption.AllDirectories)
+                .Concat<FileSystemInfo>(bucketFolder.GetDirectories("*", SearchOption.AllDirectories)
                     .Where(d => !d.EnumerateFileSystemInfos().Any()));
             List<KeyValuePair<string, FileSystemInfo>> matching = entries
                 .Select(e => new KeyValuePair<string, FileSystemInfo>(

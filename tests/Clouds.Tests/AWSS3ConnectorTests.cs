@@ -15,7 +15,7 @@ namespace Clouds.Tests
 {
     public class AWSS3ConnectorTests
     {
-        private const string Keys = "<AccessKey>AKIATESTKEY</AccessKey><SecretKey>secret</SecretKey>";
+        internal const string Keys = "<AccessKey>AKIATESTKEY</AccessKey><SecretKey>secret</SecretKey>";
 
         [Fact]
         public void ValidateAuthenticationStopsAtTheLicenceCheck()
@@ -151,7 +151,7 @@ namespace Clouds.Tests
     /// </summary>
     public class AWSS3StandInServerTests : IDisposable
     {
-        private const string Keys = "<AccessKey>AKIATESTKEY</AccessKey><SecretKey>secret</SecretKey>";
+        private const string Keys = AWSS3ConnectorTests.Keys;
         private readonly string m_folder = Connectors.NewOutputFolder("AwsData");
         private readonly AwsStubServer m_server;
 

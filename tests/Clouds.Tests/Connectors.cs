@@ -32,12 +32,13 @@ namespace Clouds.Tests
         /// </summary>
         public static string NewOutputFolder(string name)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
-            if (name != "")
+            if (name == "")
             {
-                Directory.CreateDirectory(folder);
+                return "";
             }
-            return name == "" ? "" : folder;
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
+            Directory.CreateDirectory(folder);
+            return folder;
         }
 
         public static void AssertStartAuditFails(IConnector connector, string outFolderPath, string componentType, string error, string reason)
