@@ -39,6 +39,7 @@ namespace Clouds
         private string AwsAccessKey = "";
         private string AwsSecretKey = "";
         private DateTime dLastWriteTime = DateTime.Now;
+        private DateTime dLastSerAccWriteTime = DateTime.Now;
 
         public string RefreshToken {
             get;
@@ -212,21 +213,24 @@ namespace Clouds
 
                     // Check if 6 hrs have passed. Run BacetList function to update PolicyInfo and Region and 
                     // new prefix if necessary
-                    if (CheckTimeIntervalInMin(360, strErrorFilePath))
+                    if (CheckTimeIntervalInMin(360, ref dLastWriteTime, strErrorFilePath))
                     {
                         List<CloudBucketDetail> ListCloudBucktDetail1 = new List<CloudBucketDetail>();
-                        // The refresh result is ignored: on failure the new list is partial or
-                        // empty. UpdateBucketList then rebuilds the working list from it, so
-                        // buckets missing from the new list are dropped.
-                        GetListBucket(ListCloudBucktDetail1, this.AwsAccessKey, this.AwsSecretKey, JSONFilePath, strStartDateTime, strErrorFilePath);
-                        UpdateBucketList(ref ListCloudBucktDetail, ListCloudBucktDetail1, strErrorFilePath);
+                        // A failed refresh leaves the working list as it is. A partial one still
+                        // keeps, in UpdateBucketList, the buckets that the new list lacks.
+                        if (GetListBucket(ListCloudBucktDetail1, this.AwsAccessKey, this.AwsSecretKey, JSONFilePath, strStartDateTime, strErrorFilePath))
+                        {
+                            UpdateBucketList(ref ListCloudBucktDetail, ListCloudBucktDetail1, strErrorFilePath);
+                        }
                     }
 
-                    if (CheckTimeIntervalInMin(120, strErrorFilePath))
+                    if (CheckTimeIntervalInMin(120, ref dLastSerAccWriteTime, strErrorFilePath))
                     {
                         List<CloudBucketDetail> ListSerAccBucktDetail1 = new List<CloudBucketDetail>();
-                        GetSerAccBuckets(ListSerAccBucktDetail1, this.AwsAccessKey, this.AwsSecretKey, JSONFilePath, strStartDateTime, strErrorFilePath);
-                        UpdateSerAccBucketList(ref ListSerAccBucktDetail, ListSerAccBucktDetail1, strErrorFilePath);
+                        if (GetSerAccBuckets(ListSerAccBucktDetail1, this.AwsAccessKey, this.AwsSecretKey, JSONFilePath, strStartDateTime, strErrorFilePath))
+                        {
+                            UpdateSerAccBucketList(ref ListSerAccBucktDetail, ListSerAccBucktDetail1, strErrorFilePath);
+                        }
                     }
 
 
@@ -388,6 +392,7 @@ namespace Clouds
                                     int iParentNo = 0;
                                     String strModifiedTime = "";
                                     string strLastModified = "";
+                                    bool bDownloadFailed = false;
                                     DateTime dateValue = DateTime.MinValue;
                                     // The MinValue string is a floor for the page-maximum
                                     // comparison. Any real object time is later, so the first
@@ -503,22 +508,40 @@ namespace Clouds
                                                     else
                                                     {
                                                         WriteErrorLogs(strErrorFilePath, "File Decompress Failed.");
+                                                        bDownloadFailed = true;
                                                     }
 
                                                 }
                                                 else
                                                 {
                                                     WriteErrorLogs(strErrorFilePath, "File Download Failed.");                                                    
-                                                    // A failed download is not retried: the file is
-                                                    // newer than the mark, so a later success in the
-                                                    // same page moves LastModified past it.
                                                     this.iFailed++;                                                    
+                                                    bDownloadFailed = true;
+                                                }
+
+                                                // A failed file ends this zone's listing for the
+                                                // pass: StartAfter stops before it and the mark
+                                                // stays, so the next pass fetches it again.
+                                                if (bDownloadFailed)
+                                                {
+                                                    xmlOutput.I = iParentNo - 1;
+                                                    strOutputKey = iParentNo > 0 ? xmlOutput.GetChildContent("Contents[i]|Key") : "";
+                                                    break;
                                                 }
 
                                             }
                                         }
 
                                         iParentNo++;
+                                    }
+
+                                    if (bDownloadFailed)
+                                    {
+                                        if (strOutputKey != "")
+                                        {
+                                            ListZoneLogDetail[iAWSZoneLogDetailNo].StartAfter = strOutputKey;
+                                        }
+                                        break;
                                     }
 
                                     // Paging ends unless the response says IsTruncated=true and
@@ -703,10 +726,10 @@ namespace Clouds
                 string str = "Data Collection failed on : " + currenttime + ".\n Reason : Exception encountered in Connector Section";
                 WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
                 // The current batch folder is flagged in the catch as well, so files already
-                // downloaded in a failed pass are still handed on. If no folder was ever assigned,
-                // the flag path is just "\DeleteFlag.txt".
+                // downloaded in a failed pass are still handed on. A folder that no download
+                // created yet gets no flag.
                 string strFilePath = ServerAccessLogJSONFolderPath + "\\DeleteFlag.txt";
-                if (!File.Exists(strFilePath))
+                if (Directory.Exists(ServerAccessLogJSONFolderPath) && !File.Exists(strFilePath))
                 {
                     File.WriteAllText(strFilePath, "Delete");
                 }
@@ -964,6 +987,7 @@ namespace Clouds
                             // Out of all the Key in a particular list pick the one with lastmodified field which has maximum value.
                             // Assign strLastModified to .LastModifed of ZoneLogDetail
                             string strLastModified = "";
+                            bool bDownloadFailed = false;
                             // The page maximum restarts on every page. Only pages with qualifying
                             // entries move SerAccLastModified.
                             dateValue = DateTime.MinValue;
@@ -1082,9 +1106,17 @@ namespace Clouds
                                     string strFileName = strOutputKey.Split('/').Last();
 
                                     strFailFileDownload = strLogFilePath + "\\" + strFileName;
-                                    // The download result is not checked. Each download, failed or
-                                    // not, updates both registry status values.
-                                    httpobj.S3_DownloadFile(ListCloudBucktDetail[i].TargetBucket, strOutputKey, strFailFileDownload);
+                                    // A failed download ends this bucket's listing for the pass:
+                                    // StartAfter stops before the failed log and the mark stays,
+                                    // so the next pass fetches it again.
+                                    if (!httpobj.S3_DownloadFile(ListCloudBucktDetail[i].TargetBucket, strOutputKey, strFailFileDownload))
+                                    {
+                                        WriteErrorLogs(ErrorFilePath, "GetServerAccessLog fn. :- File Download Failed for Key: " + strOutputKey);
+                                        xmlOutput.I = iCtr - 1;
+                                        strOutputKey = iCtr > 0 ? xmlOutput.GetChildContent("Contents[i]|Key") : "";
+                                        bDownloadFailed = true;
+                                        break;
+                                    }
                                     iCtr++;
 
                                     string str2 = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
@@ -1120,16 +1152,19 @@ namespace Clouds
                                 ListCloudBucktDetail[i].StartAfter = strOutputKey;
                             }
 
+                            if (bDownloadFailed)
+                            {
+                                break;
+                            }
+
                             if (strLastModified != "")
                             {
                                 ListCloudBucktDetail[i].SerAccLastModified = strLastModified;
                             }
 
-                            // Once the mark's day is past in UTC, the listing moves to the next
-                            // day and restarts at its beginning. This runs after every page, so a
-                            // truncated listing of a past day is cut short when the mark is
-                            // updated mid-day.
-                            if (DateTime.UtcNow.Date > DateTime.Parse(ListCloudBucktDetail[i].SerAccLastModified).ToUniversalTime().Date)
+                            // Once the mark's day is past in UTC and its last page is listed, the
+                            // listing moves to the next day and restarts at its beginning.
+                            if (!bIsTruncatedTrue && DateTime.UtcNow.Date > DateTime.Parse(ListCloudBucktDetail[i].SerAccLastModified).ToUniversalTime().Date)
                             {
                                 DateTime date = DateTime.Parse(ListCloudBucktDetail[i].SerAccLastModified).AddDays(1);
                                 ListCloudBucktDetail[i].SerAccLastModified = date.ToUniversalTime().ToString("yyyy-MM-ddT00:00:00Z");
@@ -1435,6 +1470,8 @@ namespace Clouds
                 WriteErrorLogs(ErrorFilePath, "UpdateSerAccBucketList fn. :- Exception caught: " + ex.ToString());
             }
 
+            // Buckets that the new list lacks, as after a refresh that failed in part, keep their place and progress.
+            ListCloudBucketDetail.AddRange(OldCloudBucketDetail.Where(obj => !ListCloudBucketDetail.Any(obj1 => obj1.BucketName == obj.BucketName)).ToList());
             OldCloudBucketDetail = ListCloudBucketDetail;
         }
 
@@ -2009,8 +2046,7 @@ namespace Clouds
         }
         /// <summary>
         /// Fetches the default version document of a policy and records its actions. The policy
-        /// counts as S3-capable if any action starts with "s3:", or if a single-string Action is
-        /// "*" or "s3:*".
+        /// counts as S3-capable if any action starts with "s3:" or is "*".
         /// </summary>
         public void GetPolicyVersion(string AwsAccessKey, string AwsSecretKey, PolicyDetail ObjPolicyDetail)
         {
@@ -2072,13 +2108,16 @@ namespace Clouds
                         foreach (dynamic node1 in node)
                         {
                             // Iterating a JArray of statements yields each statement object. A
-                            // single Statement object would instead yield its properties, and
-                            // indexing ["Action"] on those throws, landing in the empty catch.
-                            foreach (var stringTokens in node1)
+                            // single Statement object is read as a list of one.
+                            foreach (var stringTokens in (node1 is JObject ? new JArray(node1) : node1))
                             {
+                                // A statement with NotAction instead of Action adds no action.
+                                if (stringTokens["Action"] == null)
+                                {
+                                    continue;
+                                }
                                 // Action may be a list or a single string. Both forms add to
-                                // permissionList, but only the single-string form is checked for
-                                // the "*" and "s3:*" wildcards.
+                                // permissionList.
                                 if (stringTokens["Action"].Type == JTokenType.Array)
                                 {
                                     int count = 0;
@@ -2104,9 +2143,10 @@ namespace Clouds
                 }
 
                 ObjPolicyDetail.iPermissionList = permissionList;
-                // Any action with the "s3:" prefix, such as "s3:GetObject", marks the policy as
-                // S3-capable. The wildcard flag from above can only turn the result on, never off.
-                ObjPolicyDetail.bS3Permission = ObjPolicyDetail.iPermissionList.Any(obj => obj.StartsWith("s3:"));
+                // Any action with the "s3:" prefix, such as "s3:GetObject", or the "*" wildcard in
+                // either form marks the policy as S3-capable. The flag from above can only turn
+                // the result on, never off.
+                ObjPolicyDetail.bS3Permission = ObjPolicyDetail.iPermissionList.Any(obj => obj.StartsWith("s3:") || obj == "*");
                 if (bS3Permission)
                 {
                     ObjPolicyDetail.bS3Permission = true;
@@ -2293,11 +2333,12 @@ namespace Clouds
                     bool bAutoReconnect = true;
                     port = 443;
                     bool ssl = true;
+                    // A region that fails is logged and skipped; the later regions are still asked.
                     bSuccess = restCloudTrail.Connect(s3_ep, port, bAutoReconnect, ssl);
                     if (bSuccess != true)
                     {
-                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Chilkat Licensing Error.");
-                        return ListDescribeTrails;
+                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Error in rest.connect() Call for Region: " + strRegion);
+                        continue;
                     }
 
                     restCloudTrail.AddQueryParam("Action", "DescribeTrails");
@@ -2305,16 +2346,16 @@ namespace Clouds
                     bSuccess = restCloudTrail.FullRequestNoBodySb("GET", "/", strOutput);
                     if (!bSuccess)
                     {
-                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Chilkat Licensing Error.");
-                        return ListDescribeTrails;
+                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Error in FullRequestNoBodySb() Call for Region: " + strRegion);
+                        continue;
                     }
 
                     int status = restCloudTrail.ResponseStatusCode;
 
                     if (status >= 400)
                     {
-                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Erroneous REST response code encountered.");
-                        return ListDescribeTrails;
+                        WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Erroneous REST response code encountered for Region: " + strRegion);
+                        continue;
                     }
 
                     // Load Xml string response into xmlResponse
@@ -2372,21 +2413,21 @@ namespace Clouds
         /// <summary>
         /// CheckTimeIntervalInMin will check if the given TimeInMinute variable value has been exceeded or not.
         /// It will then return true/false value.
-        /// Note: - DateTime variable dLastWriteTime will store last DateTime when 6hrs.
+        /// Note: - dLastCheckTime stores the last DateTime this interval's check fired; each interval passes its own.
         /// </summary>
         /// <param name="iTimeIntervalInMin"> Time Interval in Minute after which next check shall be made for updated Buckets.</param>
         /// <returns></returns>
-        private bool CheckTimeIntervalInMin(int iTimeIntervalInMin, string ErrorFilePath)
+        private bool CheckTimeIntervalInMin(int iTimeIntervalInMin, ref DateTime dLastCheckTime, string ErrorFilePath)
         {
             bool bReturnValue = false;
 
             try
             {
 
-                if ((DateTime.Now - dLastWriteTime).TotalMinutes > iTimeIntervalInMin)
+                if ((DateTime.Now - dLastCheckTime).TotalMinutes > iTimeIntervalInMin)
                 {
                     bReturnValue = true;
-                    this.dLastWriteTime = DateTime.Now;
+                    dLastCheckTime = DateTime.Now;
                 }
             }
             catch (Exception ex)
@@ -2419,7 +2460,8 @@ namespace Clouds
                     {
                         if (OldCloudBucketDetail[j].BucketName == NewCloudBucketDetail[i].BucketName
                             && OldCloudBucketDetail[j].CreateDate == NewCloudBucketDetail[i].CreateDate
-                            && OldCloudBucketDetail[j].bIsCloudTrail == NewCloudBucketDetail[i].bIsCloudTrail)
+                            && OldCloudBucketDetail[j].bIsCloudTrail == NewCloudBucketDetail[i].bIsCloudTrail
+                            && OldCloudBucketDetail[j].LogFilePrefix == NewCloudBucketDetail[i].LogFilePrefix)
                         {
                             ListCloudBucketDetail.Add(OldCloudBucketDetail[j]);
                             bFound = true;
@@ -2465,6 +2507,8 @@ namespace Clouds
                 WriteErrorLogs(ErrorFilePath, "UpdateBucketList fn. :- Exception caught: " + ex.ToString());
             }
 
+            // Buckets that the new list lacks, as after a refresh that failed in part, keep their place and progress.
+            ListCloudBucketDetail.AddRange(OldCloudBucketDetail.Where(obj => !ListCloudBucketDetail.Any(obj1 => obj1.BucketName == obj.BucketName)).ToList());
             OldCloudBucketDetail = ListCloudBucketDetail;
 
 
@@ -2669,14 +2713,18 @@ namespace Clouds
 
                 int status = s3.ResponseStatusCode;
 
-                // On an error reply, the region is read from the third child of the Error element.
-                // This covers the redirect error that names the bucket's actual region.
+                // On an error reply, the region is read from the Region element of the Error, which
+                // the redirect error that names the bucket's actual region carries. Other errors
+                // leave the default.
                 if (status >= 400)
                 {
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(strOutput.ToString());
-                    XmlNodeList element = xmlDoc.GetElementsByTagName("Error");
-                    ObjCloudBucketDetail.Region = element[0].ChildNodes.Item(2).InnerText.Trim();
+                    XmlNodeList element = xmlDoc.GetElementsByTagName("Region");
+                    if (element.Count > 0)
+                    {
+                        ObjCloudBucketDetail.Region = element[0].InnerText.Trim();
+                    }
                 }
                 else if (status == 200)
                 {
@@ -2910,20 +2958,17 @@ namespace Clouds
             bool bReturnvalue = false;
             try
             {
-                FileStream sourceFile = File.OpenRead(str_SourceFilePath);
-                FileStream destinationFile = File.Create(str_DestinationFilePath);
-
-                GZipStream decompressionStream = new GZipStream(sourceFile, CompressionMode.Decompress);
-                int data = 0;
-
-                while ((data = decompressionStream.ReadByte()) != -1)
+                using (FileStream sourceFile = File.OpenRead(str_SourceFilePath))
+                using (FileStream destinationFile = File.Create(str_DestinationFilePath))
+                using (GZipStream decompressionStream = new GZipStream(sourceFile, CompressionMode.Decompress))
                 {
-                    destinationFile.WriteByte((byte)data);
-                }
+                    int data = 0;
 
-                decompressionStream.Close();
-                sourceFile.Close();
-                destinationFile.Close();
+                    while ((data = decompressionStream.ReadByte()) != -1)
+                    {
+                        destinationFile.WriteByte((byte)data);
+                    }
+                }
                 bReturnvalue = true;
             }
             catch (Exception ex)

@@ -333,10 +333,9 @@ namespace Clouds
                                     }
 
                                     m_iJSONFileCount++;
-                                    // The folder is flagged for deletion at nLimitFiles - 1 (999
-                                    // batches), one batch before the next rollover, so the flag
-                                    // may be written before the folder stops receiving files.
-                                    if (m_iJSONFileCount == (nLimitFiles - 1))
+                                    // The folder is flagged for deletion once it holds nLimitFiles
+                                    // batches; the next batch opens a new folder.
+                                    if (m_iJSONFileCount == nLimitFiles)
                                     {
                                         string delFileFlag = m_TempFolderPath + "\\DeleteFlag.txt";
                                         System.IO.File.AppendAllText(delFileFlag, "Delete");
@@ -675,7 +674,7 @@ namespace Clouds
                                 // from/to pair per page.
                                 System.IO.File.AppendAllText(strTimeFile, time_from);
                                 System.IO.File.AppendAllText(strTimeFile, "\r\n");
-                                System.IO.File.AppendAllText(strTimeFile, time_to);
+                                System.IO.File.AppendAllText(strTimeFile, time_to + "\r\n");
 
                                 string tempFilePath = tempFolderPath + "\\Sysazo_" + m_iJSONFileCount + "_" + DateTime.Now.Ticks + ".txt";
                                 string jsonFilePath = tempFolderPath + "\\Sysazo_" + m_iJSONFileCount + "_" + DateTime.Now.Ticks + ".json";

@@ -333,6 +333,12 @@ namespace Clouds
             string strClientID = "";
             string strSecretKey = "";
             string strRefreshToken = "";
+            // Checked before the window folder is made, so an empty path creates nothing.
+            if (outFolderPath == "")
+            {
+                strReturnValue = "Error: Got Null Output File Path";
+                return strReturnValue;
+            }
             string logFileName = outFolderPath;
             long ticks = DateTime.Now.Ticks;
             string sep0 = "\\";
@@ -379,12 +385,6 @@ namespace Clouds
             else
             {
                 strReturnValue = "Error: Unable to tokenize Input Authentication String";
-                File.AppendAllText(strEnumerateFlagFile, "Delete");
-                return strReturnValue;
-            }
-            if (outFolderPath == "")
-            {
-                strReturnValue = "Error: Got Null Output File Path";
                 File.AppendAllText(strEnumerateFlagFile, "Delete");
                 return strReturnValue;
             }
@@ -613,7 +613,7 @@ namespace Clouds
                 success = restDrive.Connect("www.googleapis.com", 443, true, winHttp);
                 restDrive.SetAuthGoogle(auth);
                 restDrive.FullRequestNoBody("GET", "/admin/reports/v1/activity/users/all/applications/drive?maxResults=1");
-                if (!restDrive.LastMethodSuccess)
+                if (!restDrive.LastMethodSuccess || restDrive.ResponseStatusCode != 200)
                 {
                     ErrorString = "Please validate the information.";
                     return false;
@@ -708,7 +708,8 @@ namespace Clouds
 
                 }
 
-                if (oauth2.LastMethodSuccess != true)
+                // The wait may end without a sign-in: no access token then means failure too.
+                if (oauth2.LastMethodSuccess != true || oauth2.AccessToken == "" || oauth2.AccessToken == null)
                 {
                     objErr.bIsSuccess = false;
                     objErr.strErrorMessage = oauth2.LastErrorText;
@@ -734,6 +735,7 @@ namespace Clouds
             {
                 IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
                 TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
+                IPEndPoint[] tcpListeners = ipGlobalProperties.GetActiveTcpListeners();
                 for (int i = 0; i < 10; i++) //10 attempts to see if next port is free
                 {
                     bool isAvailable = false;
@@ -745,6 +747,10 @@ namespace Clouds
                             isAvailable = true;
                             break;
                         }
+                    }
+                    if (tcpListeners.Any(obj => obj.Port == PortID))
+                    {
+                        isAvailable = true;
                     }
                     if (isAvailable == false)
                     {
@@ -803,25 +809,33 @@ namespace Clouds
                                     if (success == true)
                                     {
                                         restDrive.SetAuthGoogle(auth);
-                                        string strGetResponse = restDrive.FullRequestNoBody("GET", "/admin/directory/v1/users?domain=" + objGoogleDriveArg.DomainName);
-                                        if (restDrive.ResponseStatusCode == 200)
+                                        // The users come a page at a time; every page is counted.
+                                        string strPageToken = "";
+                                        do
                                         {
-                                            dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(strGetResponse);
-                                            var eventDetails = obj["users"];
-                                            foreach (var item in eventDetails)
+                                            string strGetResponse = restDrive.FullRequestNoBody("GET", "/admin/directory/v1/users?domain=" + objGoogleDriveArg.DomainName
+                                                + (string.IsNullOrEmpty(strPageToken) ? "" : "&pageToken=" + strPageToken));
+                                            if (restDrive.ResponseStatusCode == 200)
                                             {
-                                                UserDetails objReportsActDetails = new UserDetails() { primaryEmail = item["primaryEmail"] };
-                                                if (item["suspended"] == "False")
+                                                dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(strGetResponse);
+                                                var eventDetails = obj["users"];
+                                                foreach (var item in eventDetails)
                                                 {
-                                                    lstUserDetails.Add(objReportsActDetails);
-                                                    strTotalAccCount = lstUserDetails.Count.ToString();
+                                                    UserDetails objReportsActDetails = new UserDetails() { primaryEmail = item["primaryEmail"] };
+                                                    if (item["suspended"] == "False")
+                                                    {
+                                                        lstUserDetails.Add(objReportsActDetails);
+                                                        strTotalAccCount = lstUserDetails.Count.ToString();
+                                                    }
                                                 }
+                                                strPageToken = obj["nextPageToken"];
                                             }
-                                        }
-                                        else
-                                        {
-                                            WriteErrorLogs(currentPath, "Exception encountered in GetUsersDetails function. Error: Rest Error Response code encountered.");
-                                        }
+                                            else
+                                            {
+                                                WriteErrorLogs(currentPath, "Exception encountered in GetUsersDetails function. Error: Rest Error Response code encountered.");
+                                                break;
+                                            }
+                                        } while (!string.IsNullOrEmpty(strPageToken));
 
                                     }
                                     else
