@@ -834,7 +834,7 @@ namespace Clouds
                 bool ssl = true;
                 // IAM is a global service with a single endpoint, so no region is set on the
                 // signing object.
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1219,7 +1219,7 @@ namespace Clouds
                 bool ssl = true;
                 // The bucket list (GET /) is served by the global endpoint whatever the buckets'
                 // regions are.
-                bSuccess = restS3.Connect("s3.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restS3.Connect("s3.amazonaws.com", port, ssl, bAutoReconnect);
                 if (bSuccess != true)
                 {
                     WriteErrorLogs(ErrorFilePath, "GetSerAccBuckets fn. :- Unable to Connect s3.amazon.com");
@@ -1334,7 +1334,7 @@ namespace Clouds
                 {
                     s3_endpt = "s3-" + ObjCloudBucketDetail.Region + ".amazonaws.com";
                 }
-                s3.Connect(s3_endpt, port, bAutoReconnect, ssl);
+                s3.Connect(s3_endpt, port, ssl, bAutoReconnect);
 
                 // The AWS credentials (i.e. Access Key ID and Secret Key) can be set in the REST object.
                 // This is done via the AuthAws object.
@@ -1577,7 +1577,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1680,7 +1680,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1762,7 +1762,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1839,7 +1839,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1915,7 +1915,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -1994,7 +1994,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -2066,7 +2066,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -2189,7 +2189,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restIAM.Connect("iam.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restIAM.Connect("iam.amazonaws.com", port, ssl, bAutoReconnect);
                 if (bSuccess != true)
                 {
                     WriteErrorLogs(ErrorFilePath, "GetAccountsIDList fn. :- Error in rest.connect() Call. ");
@@ -2334,7 +2334,7 @@ namespace Clouds
                     port = 443;
                     bool ssl = true;
                     // A region that fails is logged and skipped; the later regions are still asked.
-                    bSuccess = restCloudTrail.Connect(s3_ep, port, bAutoReconnect, ssl);
+                    bSuccess = restCloudTrail.Connect(s3_ep, port, ssl, bAutoReconnect);
                     if (bSuccess != true)
                     {
                         WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Error in rest.connect() Call for Region: " + strRegion);
@@ -2563,7 +2563,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = restS3.Connect("s3.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = restS3.Connect("s3.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -2695,7 +2695,7 @@ namespace Clouds
                 bool bAutoReconnect = true;
                 int port = 443;
                 bool ssl = true;
-                bSuccess = s3.Connect(ObjCloudBucketDetail.BucketName + ".s3.amazonaws.com", port, bAutoReconnect, ssl);
+                bSuccess = s3.Connect(ObjCloudBucketDetail.BucketName + ".s3.amazonaws.com", port, ssl, bAutoReconnect);
 
                 if (bSuccess != true)
                 {
@@ -2778,7 +2778,7 @@ namespace Clouds
                 int port = 443;
                 bool ssl = true;
                 // The regional "s3-<region>" form is always used here, including for us-east-1.
-                s3.Connect("s3-" + ObjCloudBucketDetail.Region + ".amazonaws.com", port, bAutoReconnect, ssl);
+                s3.Connect("s3-" + ObjCloudBucketDetail.Region + ".amazonaws.com", port, ssl, bAutoReconnect);
 
                 Chilkat.AuthAws awsAuth = new Chilkat.AuthAws();
                 awsAuth.AccessKey = ObjCloudBucketDetail.AwsAccessKey;

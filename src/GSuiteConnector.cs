@@ -174,8 +174,8 @@ namespace Clouds
                     }
 
                     Rest restDrive = new Chilkat.Rest();
-                    bool winHttp = true;
-                    success = restDrive.Connect("www.googleapis.com", 443, true, winHttp);
+                    bool bAutoReconnect = true;
+                    success = restDrive.Connect("www.googleapis.com", 443, true, bAutoReconnect);
                     if (success != true)
                     {
                         ErrorString = "Error: Unable to Connect to Google API endpoint";
@@ -413,8 +413,8 @@ namespace Clouds
                     return strReturnValue;
                 }
                 Rest restDrive = new Chilkat.Rest();
-                bool winHttp = true;
-                success = restDrive.Connect("www.googleapis.com", 443, true, winHttp);
+                bool bAutoReconnect = true;
+                success = restDrive.Connect("www.googleapis.com", 443, true, bAutoReconnect);
                 if (success != true)
                 {
                     strReturnValue = "Error: Unable to Connect to Google API endpoint";
@@ -609,8 +609,8 @@ namespace Clouds
                 auth.AccessToken = objGoogleDriveArg.AccessToken;
 
                 Rest restDrive = new Chilkat.Rest();
-                bool winHttp = true;
-                success = restDrive.Connect("www.googleapis.com", 443, true, winHttp);
+                bool bAutoReconnect = true;
+                success = restDrive.Connect("www.googleapis.com", 443, true, bAutoReconnect);
                 restDrive.SetAuthGoogle(auth);
                 restDrive.FullRequestNoBody("GET", "/admin/reports/v1/activity/users/all/applications/drive?maxResults=1");
                 if (!restDrive.LastMethodSuccess || restDrive.ResponseStatusCode != 200)
@@ -804,8 +804,8 @@ namespace Clouds
                                 {
                                     auth.AccessToken = objGoogleDriveArg.AccessToken;
                                     Chilkat.Rest restDrive = new Chilkat.Rest();
-                                    bool winHttp = true;
-                                    success = restDrive.Connect("www.googleapis.com", 443, true, winHttp);
+                                    bool bAutoReconnect = true;
+                                    success = restDrive.Connect("www.googleapis.com", 443, true, bAutoReconnect);
                                     if (success == true)
                                     {
                                         restDrive.SetAuthGoogle(auth);
