@@ -75,8 +75,8 @@ namespace Clouds
             {
                 ErrorString = "Error: Failed to ping AWS";
                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to ping AWS";
-                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to ping AWS";
+                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                 StopNotification(this.ComponentName);
                 return false;
             }
@@ -87,8 +87,8 @@ namespace Clouds
             {
                 ErrorString = "Error: Got Null Authentication String";
                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Null Authentication String Encountered in Connector Section";
-                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Null Authentication String Encountered in Connector Section";
+                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                 StopNotification(this.ComponentName);
                 return false;
             }
@@ -109,8 +109,8 @@ namespace Clouds
             {
                 ErrorString = "Error: Unable to tokenize Input Authentication String";
                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Input Authentication String Tokenization Error.";
-                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Input Authentication String Tokenization Error.";
+                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                 StopNotification(this.ComponentName);
                 return false;
             }
@@ -121,8 +121,8 @@ namespace Clouds
             {
                 ErrorString = "Error: Got Null Output File Path";
                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Got Null Output File Path";
-                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Got Null Output File Path";
+                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                 StopNotification(this.ComponentName);
                 return false;
             }
@@ -166,7 +166,7 @@ namespace Clouds
             // With "D:\Logs\S3_JSON" the error log lands in "D:\Logs\\DllErrorLogs", and only if
             // that folder already exists.
             string strErrorFilePath = JSONFilePath.Substring(0, JSONFilePath.Length - 7);
-            string ServerAccessLogJSONFolderPath = "";
+            string TrailLogJSONFolderPath = "";
             try
             {                
                 List<CloudBucketDetail> ListCloudBucktDetail = new List<CloudBucketDetail>();
@@ -176,8 +176,8 @@ namespace Clouds
                 {
                     ErrorString = "Error: Unable to get Trail List";
                     string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                    string str = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to get trail list.";
-                    WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                    string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to get trail list.";
+                    WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                     StopNotification(this.ComponentName);
                     return false;
                 }
@@ -189,8 +189,8 @@ namespace Clouds
                 {
                     ErrorString = "Error: Unable to get Server Access Logs Bucket List";
                     string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                    string str = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to get server access logs bucket list.";
-                    WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                    string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to get server access logs bucket list.";
+                    WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                     StopNotification(this.ComponentName);
                     return false;
                 }
@@ -204,8 +204,8 @@ namespace Clouds
                     {
                         ErrorString = "Error: Failed to ping AWS";
                         string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                        string str = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to ping AWS";
-                        WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                        string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Failed to ping AWS";
+                        WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                         StopNotification(this.ComponentName);
                         return false;
                     }
@@ -249,7 +249,7 @@ namespace Clouds
                     // Each pass gets a fresh folder named by the local tick count, so two passes
                     // never write into the same folder. The download loop below swaps this folder
                     // again every 500 files.
-                    ServerAccessLogJSONFolderPath = JSONFilePath + "\\" + DateTime.Now.Ticks.ToString();
+                    TrailLogJSONFolderPath = JSONFilePath + "\\" + DateTime.Now.Ticks.ToString();
                     for (int i = 0; i < ListCloudBucktDetail.Count(); i++)
                     {
                         if (ListCloudBucktDetail[i].bIsCloudTrail)
@@ -264,10 +264,10 @@ namespace Clouds
                             {
                                 ErrorString = "Error: Chilkat Licensing Error";
                                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Chilkat Licensing Error.";
-                                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
-                                string strFilePath = ServerAccessLogJSONFolderPath + "\\DeleteFlag.txt";
-                                if (Directory.Exists(ServerAccessLogJSONFolderPath))
+                                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Chilkat Licensing Error.";
+                                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
+                                string strFilePath = TrailLogJSONFolderPath + "\\DeleteFlag.txt";
+                                if (Directory.Exists(TrailLogJSONFolderPath))
                                 {
                                     if (!File.Exists(strFilePath))
                                     {
@@ -293,12 +293,11 @@ namespace Clouds
                             StringBuilder ContinuationListToken = new StringBuilder();
                             Chilkat.Xml xmlOutput = new Chilkat.Xml();
                             NextContinuationToken.SetString(ListCloudBucktDetail[i].NextContinuationToken);
-                            // ObjZoneLogDetail is a list variable of class type 'ZoneLogDetail'
-                            List<AWSZoneLogDetail> ListZoneLogDetail = new List<AWSZoneLogDetail>();
+                            // ListZoneLogDetail is a list variable of class type 'AWSZoneLogDetail'.
                             // This aliases the bucket's zone list. Prefix, StartAfter, Date and
                             // LastModified updates below are written straight into the bucket's
                             // state and carry over to the next pass.
-                            ListZoneLogDetail = ListCloudBucktDetail[i].ZoneDetailList;
+                            List<AWSZoneLogDetail> ListZoneLogDetail = ListCloudBucktDetail[i].ZoneDetailList;
 
                             // iAWSZoneLogDetailNo is the number of AWS Zones.
                             // Needs to be iterated in order to Download logs and compare time stamps for each zone 
@@ -393,11 +392,10 @@ namespace Clouds
                                     String strModifiedTime = "";
                                     string strLastModified = "";
                                     bool bDownloadFailed = false;
-                                    DateTime dateValue = DateTime.MinValue;
                                     // The MinValue string is a floor for the page-maximum
                                     // comparison. Any real object time is later, so the first
                                     // qualifying entry always replaces it.
-                                    String strCompleteResponseLastModified = dateValue.ToString();
+                                    String strCompleteResponseLastModified = DateTime.MinValue.ToString();
                                     while (iParentNo < iContentCount)
                                     {
                                         xmlOutput.I = iParentNo;
@@ -443,23 +441,23 @@ namespace Clouds
                                                     // 1000th, ... download.
                                                     if (iDelCount % 500 == 0 && iDelCount != 0)
                                                     {
-                                                        String strFilePath = ServerAccessLogJSONFolderPath + "\\DeleteFlag.txt";
+                                                        String strFilePath = TrailLogJSONFolderPath + "\\DeleteFlag.txt";
                                                         File.WriteAllText(strFilePath, "Delete");
                                                     }
                                                     // Ticks are re-read when the folder is opened. Two
                                                     // swaps within one tick would reuse the folder,
                                                     // which Directory.Exists tolerates.
-                                                    ServerAccessLogJSONFolderPath = JSONFilePath + "\\" + DateTime.Now.Ticks.ToString();
-                                                    if (!Directory.Exists(ServerAccessLogJSONFolderPath))
+                                                    TrailLogJSONFolderPath = JSONFilePath + "\\" + DateTime.Now.Ticks.ToString();
+                                                    if (!Directory.Exists(TrailLogJSONFolderPath))
                                                     {
-                                                        Directory.CreateDirectory(ServerAccessLogJSONFolderPath);
+                                                        Directory.CreateDirectory(TrailLogJSONFolderPath);
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    if (!Directory.Exists(ServerAccessLogJSONFolderPath))
+                                                    if (!Directory.Exists(TrailLogJSONFolderPath))
                                                     {
-                                                        Directory.CreateDirectory(ServerAccessLogJSONFolderPath);
+                                                        Directory.CreateDirectory(TrailLogJSONFolderPath);
                                                     }
                                                 }
                                                 // Only the last segment of the object key is kept.
@@ -468,7 +466,7 @@ namespace Clouds
                                                 // names. The name is used both for the .gz and for
                                                 // the decompressed file.
                                                 string strFileName = strOutputKey.Split('/').Last();
-                                                strLogFilePath = ServerAccessLogJSONFolderPath + "\\" + strFileName;
+                                                strLogFilePath = TrailLogJSONFolderPath + "\\" + strFileName;
                                                 bool bFileDownloadSuccess = httpobj.S3_DownloadFile(ListCloudBucktDetail[i].BucketName, strOutputKey, strLogFilePath);
                                                 if (bFileDownloadSuccess)
                                                 {
@@ -481,7 +479,7 @@ namespace Clouds
                                                     // "x_CloudTrail_us-east-1_....json.gz" ->
                                                     // "....json". This is safe because the key was
                                                     // checked to end in "json.gz".
-                                                    bool bUnGzipSuccess = DecompressLogFile(strLogFilePath, ServerAccessLogJSONFolderPath + "\\" + strFileName.Remove(strFileName.Length - 3)
+                                                    bool bUnGzipSuccess = DecompressLogFile(strLogFilePath, TrailLogJSONFolderPath + "\\" + strFileName.Remove(strFileName.Length - 3)
                                                         , strErrorFilePath);
                                                     if (bUnGzipSuccess)
                                                     {
@@ -493,14 +491,14 @@ namespace Clouds
                                                         
                                                             WriteErrorLogs(strErrorFilePath, "Before fetching date time to write in registry.");
                                                             string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                                                            string str = "Data Collection Successful on : " + currenttime;
-                                                            WriteErrorLogs(strErrorFilePath, "After fetching date time to write in registry. Component Name: " + this.ComponentName + " , Key Value: " +str );
+                                                            string strStatus = "Data Collection Successful on : " + currenttime;
+                                                            WriteErrorLogs(strErrorFilePath, "After fetching date time to write in registry. Component Name: " + this.ComponentName + " , Key Value: " +strStatus );
                                                             // Every decompressed file rewrites both registry
                                                             // values. The last successful file therefore
                                                             // determines the reported collection time: AG_COMM
                                                             // gets a sentence and DP_DB the bare "MM/dd/yyyy
                                                             // HH:mm:ss" time.
-                                                            WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                                                            WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                                                             WriteErrorLogs(strErrorFilePath, "After writig AG_COMM status  write in registry.");
                                                             WriteErrorLogs(strErrorFilePath, "Before writing DP_DB  status in registry. Component Name: " + this.ComponentName + " , DateTime: " + currenttime );
                                                             WriteStatusintoRegistry(this.ComponentName, "AWS S3", "DP_DB", "DP_DB", currenttime);
@@ -567,8 +565,8 @@ namespace Clouds
                                         // part, which becomes the new Prefix.
                                         if (strOutputKey != "")
                                         {
-                                            string[] sep18 = Regex.Split(strOutputKey, ListZoneLogDetail[iAWSZoneLogDetailNo].Splitter);
-                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Prefix = sep18.First();
+                                            string[] strKeyTokens = Regex.Split(strOutputKey, ListZoneLogDetail[iAWSZoneLogDetailNo].Splitter);
+                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Prefix = strKeyTokens.First();
                                             if (strLastModified != "")
                                             {
                                                 ListZoneLogDetail[iAWSZoneLogDetailNo].LastModified = strLastModified;
@@ -576,8 +574,8 @@ namespace Clouds
                                             // Splitting the folder on the zone name keeps what
                                             // follows it, e.g. "/2024/03/05/". That is the date
                                             // folder the zone is currently reading.
-                                            string[] sep17 = Regex.Split(sep18.First(), ListZoneLogDetail[iAWSZoneLogDetailNo].ZoneName);
-                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Date = sep17.Last();
+                                            string[] strFolderTokens = Regex.Split(strKeyTokens.First(), ListZoneLogDetail[iAWSZoneLogDetailNo].ZoneName);
+                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Date = strFolderTokens.Last();
                                             // StartAfter is set to the last listed key, so the
                                             // next request (this pass or a later one) skips
                                             // everything already listed. An empty key clears
@@ -648,10 +646,10 @@ namespace Clouds
                                             // from the last key instead of from the stored Date.
                                             // The stored Date is refreshed from it before
                                             // comparing.
-                                            string[] splitter1 = Regex.Split(ListZoneLogDetail[iAWSZoneLogDetailNo].StartAfter, ListZoneLogDetail[iAWSZoneLogDetailNo].Splitter);
-                                            string[] splitter2 = Regex.Split(splitter1.First(), ListZoneLogDetail[iAWSZoneLogDetailNo].ZoneName);
-                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Date = splitter2.Last();
-                                            string FolderDateValue = splitter2.Last();
+                                            string[] strKeyTokens = Regex.Split(ListZoneLogDetail[iAWSZoneLogDetailNo].StartAfter, ListZoneLogDetail[iAWSZoneLogDetailNo].Splitter);
+                                            string[] strFolderTokens = Regex.Split(strKeyTokens.First(), ListZoneLogDetail[iAWSZoneLogDetailNo].ZoneName);
+                                            ListZoneLogDetail[iAWSZoneLogDetailNo].Date = strFolderTokens.Last();
+                                            string FolderDateValue = strFolderTokens.Last();
                                             FolderDateValue = FolderDateValue.TrimEnd('/').TrimStart('/');
                                             
                                             if (DateTime.Parse(FolderDateValue) < DateTime.Parse(strCurrentDateFolderValue))
@@ -675,8 +673,8 @@ namespace Clouds
                     // Without the flag, a folder holding fewer than 500 files would never be
                     // marked for the converter. Directory.Exists skips the flag when no file was
                     // downloaded this pass.
-                    string DelFilePath = ServerAccessLogJSONFolderPath + "\\DeleteFlag.txt";
-                    if (Directory.Exists(ServerAccessLogJSONFolderPath))
+                    string DelFilePath = TrailLogJSONFolderPath + "\\DeleteFlag.txt";
+                    if (Directory.Exists(TrailLogJSONFolderPath))
                     {
                         if (!File.Exists(DelFilePath))
                         {
@@ -713,7 +711,7 @@ namespace Clouds
                     {
                         File.WriteAllText(strTimeStampFilePath, strStartDateTime);
                     }
-                    // Sleeping for 5 minus
+                    // Sleeping for 5 minutes
                     System.Threading.Thread.Sleep(300000);
                     System.GC.Collect();
                 }
@@ -723,13 +721,13 @@ namespace Clouds
                 ErrorString = ex.ToString();
                 WriteErrorLogs(strErrorFilePath, "Exception Encountered in Connector Section: " + ErrorString);
                 string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                string str = "Data Collection failed on : " + currenttime + ".\n Reason : Exception encountered in Connector Section";
-                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, str);
+                string strStatus = "Data Collection failed on : " + currenttime + ".\n Reason : Exception encountered in Connector Section";
+                WriteStatusintoRegistry(this.ComponentName, "AWS S3", "AG_COMM", this.ComponentName, strStatus);
                 // The current batch folder is flagged in the catch as well, so files already
                 // downloaded in a failed pass are still handed on. A folder that no download
                 // created yet gets no flag.
-                string strFilePath = ServerAccessLogJSONFolderPath + "\\DeleteFlag.txt";
-                if (Directory.Exists(ServerAccessLogJSONFolderPath) && !File.Exists(strFilePath))
+                string strFilePath = TrailLogJSONFolderPath + "\\DeleteFlag.txt";
+                if (Directory.Exists(TrailLogJSONFolderPath) && !File.Exists(strFilePath))
                 {
                     File.WriteAllText(strFilePath, "Delete");
                 }
@@ -760,8 +758,7 @@ namespace Clouds
         /// </summary>
         public string CollectDelayedEvents(string authenticationString, string outFolderPath)
         {
-            string returnResult = "NOSuccess";
-            return returnResult;
+            return "NOSuccess";
         }
 
 
@@ -926,9 +923,8 @@ namespace Clouds
                         string strOutputKey = "";
                         string strChilkatRequestURL = "";
                         string strModifiedTime = "";
-                        DateTime dateValue = DateTime.MinValue;
-                        String strCompleteResponseLastModified = dateValue.ToString();
-                        string strFailFileDownload = "";
+                        String strCompleteResponseLastModified = DateTime.MinValue.ToString();
+                        string strDownloadFilePath = "";
 
                         // As with trails, the token is reset per run. Only StartAfter and
                         // SerAccLastModified persist between passes.
@@ -990,8 +986,7 @@ namespace Clouds
                             bool bDownloadFailed = false;
                             // The page maximum restarts on every page. Only pages with qualifying
                             // entries move SerAccLastModified.
-                            dateValue = DateTime.MinValue;
-                            strCompleteResponseLastModified = dateValue.ToString();
+                            strCompleteResponseLastModified = DateTime.MinValue.ToString();
 
                             // Should be equal to Json File Path
                             strLogFilePath = JSONFilePath;
@@ -1105,11 +1100,11 @@ namespace Clouds
 
                                     string strFileName = strOutputKey.Split('/').Last();
 
-                                    strFailFileDownload = strLogFilePath + "\\" + strFileName;
+                                    strDownloadFilePath = strLogFilePath + "\\" + strFileName;
                                     // A failed download ends this bucket's listing for the pass:
                                     // StartAfter stops before the failed log and the mark stays,
                                     // so the next pass fetches it again.
-                                    if (!httpobj.S3_DownloadFile(ListCloudBucktDetail[i].TargetBucket, strOutputKey, strFailFileDownload))
+                                    if (!httpobj.S3_DownloadFile(ListCloudBucktDetail[i].TargetBucket, strOutputKey, strDownloadFilePath))
                                     {
                                         WriteErrorLogs(ErrorFilePath, "GetServerAccessLog fn. :- File Download Failed for Key: " + strOutputKey);
                                         xmlOutput.I = iCtr - 1;
@@ -1119,10 +1114,10 @@ namespace Clouds
                                     }
                                     iCtr++;
 
-                                    string str2 = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                                    string str3 = "Data Collection Successful on : " + str2;                                        
-                                    WriteStatusintoRegistry(ComponentName, "AWS S3", "AG_COMM", ComponentName, str3);
-                                    WriteStatusintoRegistry(ComponentName, "AWS S3", "DP_DB", "DP_DB", str2);                                        
+                                    string currenttime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
+                                    string strStatus = "Data Collection Successful on : " + currenttime;                                        
+                                    WriteStatusintoRegistry(ComponentName, "AWS S3", "AG_COMM", ComponentName, strStatus);
+                                    WriteStatusintoRegistry(ComponentName, "AWS S3", "DP_DB", "DP_DB", currenttime);                                        
 
                                 }
                                 else
@@ -1251,9 +1246,6 @@ namespace Clouds
                 // in trail log prefixes.
                 string Date = "/" + CreateDate.First().Replace('-', '/') + "/";
 
-                // Get Attribute value xmlns
-                string strAttribueValue = xml.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoopCount = xml.NumChildrenHavingTag("Buckets|Bucket"); iIndex < iLoopCount; iIndex++)
                 {
                     xml.I = iIndex;
@@ -1362,8 +1354,6 @@ namespace Clouds
 
                 xmlOutput.LoadSb(sb, true);
 
-                string strXMLnsValue = xmlOutput.GetAttrValue("xmlns");
-
                 // With more than one LoggingEnabled element, the last one wins. S3 returns at most
                 // one.
                 for (int iIndex = 0, iLoop = xmlOutput.NumChildrenHavingTag("LoggingEnabled"); iIndex < iLoop; iIndex++)
@@ -1460,7 +1450,6 @@ namespace Clouds
                         string[] CreateDate = NewCloudBucketDetail[i].CreateDate.Split('T');
                         string Date = "/" + CreateDate.First().Replace('-', '/') + "/";
                         NewCloudBucketDetail[i].Date = Date;
-                        NewCloudBucketDetail[i].SerAccLastModified = NewCloudBucketDetail[i].SerAccLastModified;
                         ListCloudBucketDetail.Add(NewCloudBucketDetail[i]);
                     }
                 }
@@ -1484,8 +1473,8 @@ namespace Clouds
         {
             // Logs go to the entry assembly's folder, not to the audit output folder. They are
             // written only if a DllErrorLogs folder exists there.
-            string Path = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            WriteErrorLogs(Path, "GetUsersDetail Function Called.");
+            string currentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            WriteErrorLogs(currentPath, "GetUsersDetail Function Called.");
             int iReturn = 1;
             try
             {
@@ -1517,7 +1506,7 @@ namespace Clouds
             }
             catch (Exception ex)
             {
-                WriteErrorLogs(Path, "Exception caught in GetUsersDetail Function Call. Error: " + ex.ToString());
+                WriteErrorLogs(currentPath, "Exception caught in GetUsersDetail Function Call. Error: " + ex.ToString());
                 return "";
             }
 
@@ -1529,10 +1518,9 @@ namespace Clouds
         /// </summary>
         public GroupUserDetail GetUserList(string AwsAccessKey, string AwsSecretKey)
         {
-            string Path = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            WriteErrorLogs(Path, "GetUsersDetail Function Called.");
+            string currentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            WriteErrorLogs(currentPath, "GetUsersDetail Function Called.");
             GroupUserDetail ObjGroupUserDetail = new GroupUserDetail();
-            List<UserDetail> ListUserDetail = new List<UserDetail>();
             try
             {
 
@@ -1541,7 +1529,7 @@ namespace Clouds
             }
             catch (Exception ex)
             {
-                WriteErrorLogs(Path, "Error in GetUsersDetail Function. Error: " + ex.ToString());
+                WriteErrorLogs(currentPath, "Error in GetUsersDetail Function. Error: " + ex.ToString());
             }
 
             return ObjGroupUserDetail;
@@ -1555,7 +1543,7 @@ namespace Clouds
         public void ListUsers(string AwsAccessKey, string AwsSecretKey, ref GroupUserDetail ObjGroupUserDetail)
         {
             // Get Path where this dll exists and current time stamp
-            string Path = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string currentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             try
             {
                 Chilkat.Global chilkatBundle = new Global();
@@ -1563,7 +1551,7 @@ namespace Clouds
                 bSuccess = chilkatBundle.UnlockBundle("YOUR_CHILKAT_UNLOCK_CODE");
                 if (bSuccess != true)
                 {
-                    WriteErrorLogs(Path, "List Users Function Chilkat License Validation Error.");
+                    WriteErrorLogs(currentPath, "List Users Function Chilkat License Validation Error.");
                     // No need to return as we can still try.
                 }
 
@@ -1581,7 +1569,7 @@ namespace Clouds
 
                 if (bSuccess != true)
                 {
-                    WriteErrorLogs(Path, "List Users Function Rest.Connect Call Failed.");
+                    WriteErrorLogs(currentPath, "List Users Function Rest.Connect Call Failed.");
                     return;
                 }
 
@@ -1593,7 +1581,7 @@ namespace Clouds
                 bSuccess = restIAM.FullRequestNoBodySb("GET", "/", strOutput);
                 if (!bSuccess)
                 {
-                    WriteErrorLogs(Path, "List Users Function FullRequestNoBodySb Call Failed.");
+                    WriteErrorLogs(currentPath, "List Users Function FullRequestNoBodySb Call Failed.");
                     return;
                 }
 
@@ -1601,16 +1589,13 @@ namespace Clouds
 
                 if (status >= 400)
                 {
-                    WriteErrorLogs(Path, "List Users Function Erroneous Response Code Encountered.");
+                    WriteErrorLogs(currentPath, "List Users Function Erroneous Response Code Encountered.");
                     return;
                 }
 
                 // Load Xml string response into xmlResponse
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
-
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
 
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListUsersResult|Users|member"); iIndex < iLoop; iIndex++)
                 {
@@ -1649,7 +1634,7 @@ namespace Clouds
             }
             catch (Exception ex)
             {
-                WriteErrorLogs(Path, "List Users Function Exception Encountered. Error: " + ex.ToString());
+                WriteErrorLogs(currentPath, "List Users Function Exception Encountered. Error: " + ex.ToString());
             }
         }
         /// <summary>
@@ -1658,7 +1643,7 @@ namespace Clouds
         /// </summary>
         public void ListGroups(string AwsAccessKey, string AwsSecretKey, ref GroupUserDetail ObjGroupUserDetail)
         {
-            string Path = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            string currentPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             try
             {
                 Chilkat.Global chilkatBundle = new Global();
@@ -1666,7 +1651,7 @@ namespace Clouds
                 bSuccess = chilkatBundle.UnlockBundle("YOUR_CHILKAT_UNLOCK_CODE");
                 if (bSuccess != true)
                 {
-                    WriteErrorLogs(Path, "ListGroups Function Chilkat Licensing Validation Failed.");
+                    WriteErrorLogs(currentPath, "ListGroups Function Chilkat Licensing Validation Failed.");
                     // No need to return as we can still try.
                 }
 
@@ -1684,7 +1669,7 @@ namespace Clouds
 
                 if (bSuccess != true)
                 {
-                    WriteErrorLogs(Path, "ListGroups Function Rest.connect Function Call Failed.");
+                    WriteErrorLogs(currentPath, "ListGroups Function Rest.connect Function Call Failed.");
                     return;
                 }
 
@@ -1696,7 +1681,7 @@ namespace Clouds
                 bSuccess = restIAM.FullRequestNoBodySb("GET", "/", strOutput);
                 if (!bSuccess)
                 {
-                    WriteErrorLogs(Path, "ListGroups Function FullRequestNoBodySb Function Call Failed.");
+                    WriteErrorLogs(currentPath, "ListGroups Function FullRequestNoBodySb Function Call Failed.");
                     return;
                 }
 
@@ -1704,16 +1689,13 @@ namespace Clouds
 
                 if (status >= 400)
                 {
-                    WriteErrorLogs(Path, "ListGroups Function Erroneous Response Code Encountered.");
+                    WriteErrorLogs(currentPath, "ListGroups Function Erroneous Response Code Encountered.");
                     return;
                 }
 
                 // Load Xml string response into xmlResponse
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
-
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
 
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListGroupsResult|Groups|member"); iIndex < iLoop; iIndex++)
                 {
@@ -1735,7 +1717,7 @@ namespace Clouds
             }
             catch (Exception ex)
             {
-                WriteErrorLogs(Path, "ListGroups Function Exception Encountered. Error: " + ex.ToString());
+                WriteErrorLogs(currentPath, "ListGroups Function Exception Encountered. Error: " + ex.ToString());
             }
         }
         /// <summary>
@@ -1791,9 +1773,6 @@ namespace Clouds
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
 
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListAttachedUserPoliciesResult|AttachedPolicies|member"); iIndex < iLoop; iIndex++)
                 {
                     PolicyDetail ObjUserPolicyDetail = new PolicyDetail();
@@ -1822,7 +1801,7 @@ namespace Clouds
         /// </summary>
         public List<PolicyDetail> ListAttachedGroupPolicies(string AwsAccessKey, string AwsSecretKey, string GroupName)
         {
-            List<PolicyDetail> ListUserPolicyDetail = new List<PolicyDetail>();
+            List<PolicyDetail> ListGroupPolicyDetail = new List<PolicyDetail>();
             try
             {
                 Chilkat.Global chilkatBundle = new Global();
@@ -1843,7 +1822,7 @@ namespace Clouds
 
                 if (bSuccess != true)
                 {
-                    return ListUserPolicyDetail;
+                    return ListGroupPolicyDetail;
                 }
 
                 restIAM.AddQueryParam("Action", "ListAttachedGroupPolicies");
@@ -1854,43 +1833,40 @@ namespace Clouds
                 bSuccess = restIAM.FullRequestNoBodySb("GET", "/", strOutput);
                 if (!bSuccess)
                 {
-                    return ListUserPolicyDetail;
+                    return ListGroupPolicyDetail;
                 }
 
                 int status = restIAM.ResponseStatusCode;
 
                 if (status >= 400)
                 {
-                    return ListUserPolicyDetail;
+                    return ListGroupPolicyDetail;
                 }
 
                 // Load Xml string response into xmlResponse
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
 
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListAttachedGroupPoliciesResult|AttachedPolicies|member"); iIndex < iLoop; iIndex++)
                 {
-                    PolicyDetail ObjUserPolicyDetail = new PolicyDetail();
+                    PolicyDetail ObjGroupPolicyDetail = new PolicyDetail();
                     xmlResponse.I = iIndex;
 
-                    ObjUserPolicyDetail.PolicyArn = xmlResponse.GetChildContent("ListAttachedGroupPoliciesResult|AttachedPolicies|member[i]|PolicyArn");
-                    ObjUserPolicyDetail.PolicyName = xmlResponse.GetChildContent("ListAttachedGroupPoliciesResult|AttachedPolicies|member[i]|PolicyName");
+                    ObjGroupPolicyDetail.PolicyArn = xmlResponse.GetChildContent("ListAttachedGroupPoliciesResult|AttachedPolicies|member[i]|PolicyArn");
+                    ObjGroupPolicyDetail.PolicyName = xmlResponse.GetChildContent("ListAttachedGroupPoliciesResult|AttachedPolicies|member[i]|PolicyName");
 
-                    GetPolicy(AwsAccessKey, AwsSecretKey, ObjUserPolicyDetail);
+                    GetPolicy(AwsAccessKey, AwsSecretKey, ObjGroupPolicyDetail);
 
-                    GetPolicyVersion(AwsAccessKey, AwsSecretKey, ObjUserPolicyDetail);
+                    GetPolicyVersion(AwsAccessKey, AwsSecretKey, ObjGroupPolicyDetail);
 
-                    ListUserPolicyDetail.Add(ObjUserPolicyDetail);
+                    ListGroupPolicyDetail.Add(ObjGroupPolicyDetail);
                 }
             }
             catch (Exception)
             {
 
             }
-            return ListUserPolicyDetail;
+            return ListGroupPolicyDetail;
         }
         /// <summary>
         /// Returns the groups a user belongs to, each with its attached policies. Failures yield a
@@ -1944,9 +1920,6 @@ namespace Clouds
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
 
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListGroupsForUserResult|Groups|member"); iIndex < iLoop; iIndex++)
                 {
                     GroupDetail ObjGroupDetail = new GroupDetail();
@@ -1975,7 +1948,7 @@ namespace Clouds
         /// Fills the policy's metadata, in particular DefaultVersionId, which GetPolicyVersion
         /// needs to fetch the document. Failures leave the object as it was.
         /// </summary>
-        public void GetPolicy(string AwsAccessKey, string AwsSecretKey, PolicyDetail ObjUserPolicyDetail)
+        public void GetPolicy(string AwsAccessKey, string AwsSecretKey, PolicyDetail ObjPolicyDetail)
         {
 
             try
@@ -2002,8 +1975,8 @@ namespace Clouds
                 }
 
                 restIAM.AddQueryParam("Action", "GetPolicy");
-                restIAM.AddQueryParam("PolicyArn", ObjUserPolicyDetail.PolicyArn);
-                restIAM.AddQueryParam("PolicyName", ObjUserPolicyDetail.PolicyName);
+                restIAM.AddQueryParam("PolicyArn", ObjPolicyDetail.PolicyArn);
+                restIAM.AddQueryParam("PolicyName", ObjPolicyDetail.PolicyName);
                 restIAM.AddQueryParam("Version", "2010-05-08");
 
                 Chilkat.StringBuilder strOutput = new StringBuilder();
@@ -2020,23 +1993,20 @@ namespace Clouds
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
 
-                // Obtains the Attribute value for xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("GetPolicyResult|Policy"); iIndex < iLoop; iIndex++)
                 {
                     xmlResponse.I = iIndex;
 
-                    ObjUserPolicyDetail.PolicyArn = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|Arn");
-                    ObjUserPolicyDetail.PolicyName = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|PolicyName");
-                    ObjUserPolicyDetail._Path = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|Path");
+                    ObjPolicyDetail.PolicyArn = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|Arn");
+                    ObjPolicyDetail.PolicyName = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|PolicyName");
+                    ObjPolicyDetail._Path = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|Path");
                     // Convert.ToInt32 of a missing value (null) gives 0. Non-numeric text throws
                     // and is swallowed by the empty catch.
-                    ObjUserPolicyDetail.AttachmentCount = Convert.ToInt32(xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|AttachmentCount"));
-                    ObjUserPolicyDetail.CreateDate = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|CreateDate");
-                    ObjUserPolicyDetail.DefaultVersionId = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|DefaultVersionId");
-                    ObjUserPolicyDetail.IsAttachable = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|IsAttachable");
-                    ObjUserPolicyDetail.PolicyId = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|PolicyId");
+                    ObjPolicyDetail.AttachmentCount = Convert.ToInt32(xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|AttachmentCount"));
+                    ObjPolicyDetail.CreateDate = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|CreateDate");
+                    ObjPolicyDetail.DefaultVersionId = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|DefaultVersionId");
+                    ObjPolicyDetail.IsAttachable = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|IsAttachable");
+                    ObjPolicyDetail.PolicyId = xmlResponse.GetChildContent("GetPolicyResult|Policy[i]|PolicyId");
                 }
             }
             catch (Exception)
@@ -2099,39 +2069,39 @@ namespace Clouds
                 ObjPolicyDetail.Document = strDocument;
                 List<string> permissionList = new List<string>();
 
-                dynamic outputPermissionListFound = JsonConvert.DeserializeObject(strDocument);
+                dynamic objPolicyDocument = JsonConvert.DeserializeObject(strDocument);
                 bool bS3Permission = false;
-                foreach (dynamic node in outputPermissionListFound)
+                foreach (dynamic node in objPolicyDocument)
                 {
                     if (node.Name == "Statement")
                     {
-                        foreach (dynamic node1 in node)
+                        foreach (dynamic statements in node)
                         {
                             // Iterating a JArray of statements yields each statement object. A
                             // single Statement object is read as a list of one.
-                            foreach (var stringTokens in (node1 is JObject ? new JArray(node1) : node1))
+                            foreach (var statement in (statements is JObject ? new JArray(statements) : statements))
                             {
                                 // A statement with NotAction instead of Action adds no action.
-                                if (stringTokens["Action"] == null)
+                                if (statement["Action"] == null)
                                 {
                                     continue;
                                 }
                                 // Action may be a list or a single string. Both forms add to
                                 // permissionList.
-                                if (stringTokens["Action"].Type == JTokenType.Array)
+                                if (statement["Action"].Type == JTokenType.Array)
                                 {
                                     int count = 0;
-                                    while (count < stringTokens["Action"].Count)
+                                    while (count < statement["Action"].Count)
                                     {
-                                        string str = stringTokens["Action"][count];
-                                        permissionList.Add(str);
+                                        string strAction = statement["Action"][count];
+                                        permissionList.Add(strAction);
                                         count++;
                                     }
                                 }
-                                else if (stringTokens["Action"].Type == JTokenType.String)
+                                else if (statement["Action"].Type == JTokenType.String)
                                 {
-                                    permissionList.Add(stringTokens["Action"].Value);
-                                    if (stringTokens["Action"].Value == "*" || stringTokens["Action"].Value == "s3:*")
+                                    permissionList.Add(statement["Action"].Value);
+                                    if (statement["Action"].Value == "*" || statement["Action"].Value == "s3:*")
                                     {
                                         bS3Permission = true;
                                     }                                        
@@ -2218,9 +2188,6 @@ namespace Clouds
                 Chilkat.Xml xmlResponse = new Xml();
                 xmlResponse.LoadSb(strOutput, true);
 
-                // Get Attribute value xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("ListUsersResult|Users|member"); iIndex < iLoop; iIndex++)
                 {
                     string strArn = xmlResponse.GetChildContent("ListUsersResult|Users|member[i]|Arn");
@@ -2291,9 +2258,7 @@ namespace Clouds
                 }
 
                 // GetAccountID
-                List<string> ListAccountID = new List<string>();
-
-                ListAccountID = GetAccountsIDList(ErrorFilePath, AwsAccessKey, AwsSecretKey);                
+                List<string> ListAccountID = GetAccountsIDList(ErrorFilePath, AwsAccessKey, AwsSecretKey);                
                 // With zero or several account IDs, LogPrefix and AccountID stay unset. The trail
                 // buckets are then tracked without a log prefix.
                 if (ListAccountID.Count != 1)
@@ -2304,24 +2269,21 @@ namespace Clouds
                 // Loop through every AWS Regions and then collect information for each 
                 // trail with the region.
 
-                string strRegion;
-                // Vary by Region (s3_ep)
-                string s3_ep;
+                // Vary by Region (strEndpoint)
+                string strEndpoint;
                 // Vary by Service (cloudtrail)
                 string serviceName;
                 Chilkat.Rest restCloudTrail;
                 Chilkat.AuthAws awsAuth;
                 int port;
-                foreach (string s in ListAwsZones)
+                foreach (string strRegion in ListAwsZones)
                 {
-                    strRegion = s;
-
                     restCloudTrail = new Rest();
 
                     serviceName = "cloudtrail";
                     // CloudTrail is regional: each region has its own endpoint, and the signing
                     // region must match it.
-                    s3_ep = "cloudtrail" + "." + strRegion + ".amazonaws.com";
+                    strEndpoint = "cloudtrail" + "." + strRegion + ".amazonaws.com";
                     awsAuth = new Chilkat.AuthAws();
                     awsAuth.AccessKey = AwsAccessKey;
                     awsAuth.SecretKey = AwsSecretKey;
@@ -2334,7 +2296,7 @@ namespace Clouds
                     port = 443;
                     bool ssl = true;
                     // A region that fails is logged and skipped; the later regions are still asked.
-                    bSuccess = restCloudTrail.Connect(s3_ep, port, ssl, bAutoReconnect);
+                    bSuccess = restCloudTrail.Connect(strEndpoint, port, ssl, bAutoReconnect);
                     if (bSuccess != true)
                     {
                         WriteErrorLogs(ErrorFilePath, "GetTrailList fn. :- Error in rest.connect() Call for Region: " + strRegion);
@@ -2362,8 +2324,6 @@ namespace Clouds
                     Chilkat.Xml xmlResponse = new Xml();
                     xmlResponse.LoadSb(strOutput, true);
 
-                    // Obtains the Attribute value for xmlns
-                    string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
                     for (int iIndex = 0, iLoop = xmlResponse.NumChildrenHavingTag("DescribeTrailsResult|trailList|member"); iIndex < iLoop; iIndex++)
                     {
                         DescribeTrails ObjDescribeTrails = new DescribeTrails();
@@ -2531,8 +2491,7 @@ namespace Clouds
         {
             try
             {
-                List<DescribeTrails> ListCloudTrailDetail = new List<DescribeTrails>();
-                ListCloudTrailDetail = GetTrailList(ErrorFilePath, AwsAccessKey, AwsSecretKey);
+                List<DescribeTrails> ListCloudTrailDetail = GetTrailList(ErrorFilePath, AwsAccessKey, AwsSecretKey);
                 if (ListCloudTrailDetail.Count == 0)
                 {
                     WriteErrorLogs(ErrorFilePath, "GetListBucket fn. Warning:-  Trail list found as null.");
@@ -2594,9 +2553,6 @@ namespace Clouds
                 string[] CreateDate = StartDateTime.Split('T');
                 string Date = "/" + CreateDate.First().Replace('-', '/') + "/";
 
-                // Get Attribute value xmlns
-                string strAttribueValue = xmlResponse.GetAttrValue("xmlns");
-
                 for (int iIndex = 0, iLoopCount = xmlResponse.NumChildrenHavingTag("Buckets|Bucket"); iIndex < iLoopCount; iIndex++)
                 {
                     xmlResponse.I = iIndex;
@@ -2605,9 +2561,9 @@ namespace Clouds
                     {
                         // The lambda reads the current child through the Chilkat "[i]" index. It
                         // relies on xmlResponse.I having been set just before.
-                        List<DescribeTrails> FindBucketExists = ListCloudTrailDetail.FindAll(obj => obj.S3BucketName == xmlResponse.GetChildContent("Buckets|Bucket[i]|Name"));
+                        List<DescribeTrails> ListBucketTrails = ListCloudTrailDetail.FindAll(obj => obj.S3BucketName == xmlResponse.GetChildContent("Buckets|Bucket[i]|Name"));
 
-                        if (FindBucketExists.Count() != 0)
+                        if (ListBucketTrails.Count() != 0)
                         {
                             CloudBucketDetail ObjCloudBucketDetail = new CloudBucketDetail();
 
@@ -2621,9 +2577,9 @@ namespace Clouds
                             GetBucketLocation(ObjCloudBucketDetail, ErrorFilePath);
                             // AccountID and LogPrefix come from the first matching trail and may
                             // be unset when the account ID was ambiguous.
-                            ObjCloudBucketDetail.AccountID = FindBucketExists[0].AccountID;
-                            ObjCloudBucketDetail.LogFilePrefix = FindBucketExists[0].LogPrefix;
-                            ObjCloudBucketDetail.LogFilePrefixWithoutDate = FindBucketExists[0].LogPrefix;
+                            ObjCloudBucketDetail.AccountID = ListBucketTrails[0].AccountID;
+                            ObjCloudBucketDetail.LogFilePrefix = ListBucketTrails[0].LogPrefix;
+                            ObjCloudBucketDetail.LogFilePrefixWithoutDate = ListBucketTrails[0].LogPrefix;
                             ObjCloudBucketDetail.bIsCloudTrail = true;
                             
                             if (ObjCloudBucketDetail.bIsCloudTrail)
@@ -2802,21 +2758,21 @@ namespace Clouds
 
                 if (ObjCloudBucketDetail.Policy.Contains("Principal\":{\"Service\":\"cloudtrail.amazonaws.com"))
                 {
-                    dynamic outputPermissionListFound = JsonConvert.DeserializeObject(ObjCloudBucketDetail.Policy);
+                    dynamic objPolicyDocument = JsonConvert.DeserializeObject(ObjCloudBucketDetail.Policy);
 
-                    foreach (dynamic node in outputPermissionListFound)
+                    foreach (dynamic node in objPolicyDocument)
                     {
                         if (node.Name == "Statement")
                         {
-                            foreach (dynamic node1 in node)
+                            foreach (dynamic statements in node)
                             {
-                                foreach (var stringTokens in node1)
+                                foreach (var statement in statements)
                                 {
-                                    string str1 = stringTokens["Sid"];
-                                    if (stringTokens["Action"] == "s3:PutObject" && str1.StartsWith("AWSCloudTrailWrite"))
+                                    string strSid = statement["Sid"];
+                                    if (statement["Action"] == "s3:PutObject" && strSid.StartsWith("AWSCloudTrailWrite"))
                                     {
 
-                                        string Prefix = stringTokens["Resource"];
+                                        string Prefix = statement["Resource"];
                                         Prefix = Prefix.Split(new string[] { ":::" }, StringSplitOptions.None).Last();
                                         Prefix = Prefix.TrimEnd('*');
                                         // TrimStart with the bucket name's characters removes any
@@ -2827,8 +2783,8 @@ namespace Clouds
                                         Prefix = Prefix.TrimStart('/');
                                         // The last path segment is the account ID. For example,
                                         // "audit/AWSLogs/123456789012/" gives "123456789012".
-                                        string[] tokens1 = Prefix.TrimEnd('/').Split('/');
-                                        ObjCloudBucketDetail.AccountID = tokens1.Last();
+                                        string[] strPrefixTokens = Prefix.TrimEnd('/').Split('/');
+                                        ObjCloudBucketDetail.AccountID = strPrefixTokens.Last();
                                         ObjCloudBucketDetail.LogFilePrefix = Prefix;
                                         ObjCloudBucketDetail.LogFilePrefixWithoutDate = Prefix;
 
@@ -2870,17 +2826,14 @@ namespace Clouds
                 http.VerboseLogging = true;
                 http.AwsSecretKey = ObjCloudBucketDetail.AwsSecretKey;
                 http.AwsRegion = ObjCloudBucketDetail.Region;
-                StringBuilder strOutput = new StringBuilder();
                 StringBuilder ContinuationListToken = new StringBuilder();
-                Chilkat.Xml xmlOutput = new Chilkat.Xml();
                 ContinuationListToken.SetString(ObjCloudBucketDetail.BucketName + "?list-type=2&max-keys=1");
-                string strOutput2 = http.S3_ListBucketObjects(ContinuationListToken.GetAsString());
-                bool bres = http.LastMethodSuccess;
-                string[] splitter = Regex.Split(strOutput2, "<Key>");
+                string strOutput = http.S3_ListBucketObjects(ContinuationListToken.GetAsString());
+                string[] splitter = Regex.Split(strOutput, "<Key>");
                 splitter = Regex.Split(splitter.Last(), "</Key>");
-                string s77 = splitter.First().TrimEnd('/');
-                string[] splitter1 = s77.Split('/');
-                ObjCloudBucketDetail.AccountID = splitter1.Last();
+                string strKey = splitter.First().TrimEnd('/');
+                string[] strKeyTokens = strKey.Split('/');
+                ObjCloudBucketDetail.AccountID = strKeyTokens.Last();
                 ObjCloudBucketDetail.LogFilePrefix = splitter.First();
                 ObjCloudBucketDetail.LogFilePrefixWithoutDate = splitter.First();
             }
@@ -3017,14 +2970,11 @@ namespace Clouds
         /// <param name="strLog">Log String which need to be written in File</param>
         public void WriteErrorLogs(string ComponentFolderPath, string strLog)
         {
-            string strPath = "";
-
-            strPath = ComponentFolderPath + "\\DllErrorLogs";
+            string strPath = ComponentFolderPath + "\\DllErrorLogs";
             if (Directory.Exists(strPath))
             {
                 strPath += @"\DllActivityLogs.txt";
-                String strFinalMessage = "";
-                strFinalMessage = "-------------------------------Error------------------------\n";
+                String strFinalMessage = "-------------------------------Error------------------------\n";
                 strFinalMessage += strLog;
                 strFinalMessage += "\n-----------------------------Error-----------------------------\n\n";
                 File.AppendAllText(strPath, strFinalMessage);
