@@ -23,7 +23,7 @@ namespace Clouds
         private string DomainName = "";
         private string ClientID = "";
         private string ClientSecretKey = "";
-        private string IPRefreshToken = "";
+        private string InputRefreshToken = "";
         private DateTime dLastWriteTime = DateTime.Now;
         #endregion
 
@@ -65,8 +65,8 @@ namespace Clouds
                 DomainName = arrDetails[0];
                 ClientID = arrDetails[1];
                 ClientSecretKey = arrDetails[2];
-                IPRefreshToken = arrDetails[3];
-                if (IPRefreshToken == "")
+                InputRefreshToken = arrDetails[3];
+                if (InputRefreshToken == "")
                 {
                     ErrorString = "Error: Null Refresh Token Received.";
                     string strError = "Data Collection failed on : " + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss") + ".\n Reason : Null Refresh token received.";
@@ -95,14 +95,14 @@ namespace Clouds
                 return false;
             }
 
-            string strDataDetailXMLPath = outFolderPath.Substring(0, outFolderPath.Length - 7);
-            strDataDetailXMLPath += "ConnectorTimeStamp.txt";
+            string strTimeStampFilePath = outFolderPath.Substring(0, outFolderPath.Length - 7);
+            strTimeStampFilePath += "ConnectorTimeStamp.txt";
 
             string strStartTime = "";
             bool IsAuditStartTimeValid = false;
-            if (File.Exists(strDataDetailXMLPath))
+            if (File.Exists(strTimeStampFilePath))
             {
-                strStartTime = File.ReadAllText(strDataDetailXMLPath);
+                strStartTime = File.ReadAllText(strTimeStampFilePath);
                 strStartTime.Trim();
                 DateTime dt;
                 if (DateTime.TryParse(strStartTime, out dt) == true)
@@ -111,16 +111,16 @@ namespace Clouds
                     IsAuditStartTimeValid = true;
                 }
             }
-            if(!File.Exists(strDataDetailXMLPath) || !IsAuditStartTimeValid)
+            if(!File.Exists(strTimeStampFilePath) || !IsAuditStartTimeValid)
             {
                 strStartTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
                 if (strStartTime.Length > 0)
                 {
-                    File.WriteAllText(strDataDetailXMLPath, strStartTime);
+                    File.WriteAllText(strTimeStampFilePath, strStartTime);
                 }
             }
 
-            string logFileName = outFolderPath.Substring(0, outFolderPath.Length - 7);
+            string strErrorFilePath = outFolderPath.Substring(0, outFolderPath.Length - 7);
             try
             {
                 GoogleDriveArg objGoogleDriveArg = new GoogleDriveArg();
@@ -131,7 +131,7 @@ namespace Clouds
 
                 Chilkat.AuthGoogle auth = new Chilkat.AuthGoogle();
                 CTokenAuth objTokenAuth = new CTokenAuth();
-                objGoogleDriveArg.RefreshToken = IPRefreshToken;
+                objGoogleDriveArg.RefreshToken = InputRefreshToken;
                 if (!GetAccessTokenByRefreshToken(ref objGoogleDriveArg))
                 {
                     ErrorString = "Error: Unable to get Access Token from Refresh token.";
@@ -149,7 +149,7 @@ namespace Clouds
                     {
                         auth = new Chilkat.AuthGoogle();
                         objTokenAuth = new CTokenAuth();
-                        objGoogleDriveArg.RefreshToken = IPRefreshToken;
+                        objGoogleDriveArg.RefreshToken = InputRefreshToken;
                         if (!GetAccessTokenByRefreshToken(ref objGoogleDriveArg))
                         {
                             ErrorString = "Error: Unable to get Access Token from Refresh token.";
@@ -208,7 +208,7 @@ namespace Clouds
                             string strGetResponse = restDrive.FullRequestNoBody("GET", strAPIURI);
                             if (restDrive.ResponseStatusCode != 200)
                             {
-                                WriteErrorLogs(logFileName, "Start Audit fn. :- Rest Error Response code encountered for App: " + appDetails.AppName + ". Error text: " + restDrive.LastErrorText);
+                                WriteErrorLogs(strErrorFilePath, "Start Audit fn. :- Rest Error Response code encountered for App: " + appDetails.AppName + ". Error text: " + restDrive.LastErrorText);
                                 break;
                             }
                             if (!string.IsNullOrEmpty(strGetResponse))
@@ -247,10 +247,10 @@ namespace Clouds
                                 {
 
                                 }
-                                string strStartTimeInStarLeaveConnector = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
-                                string strError1 = "Data Collection Successful on : " + strStartTimeInStarLeaveConnector;
-                                WriteStatusintoRegistry(ComponentName, "GSuite", "AG_COMM", ComponentName, strError1);
-                                WriteStatusintoRegistry(ComponentName, "GSuite", "DP_DB", "DP_DB", strStartTimeInStarLeaveConnector);
+                                string strCurDateTime = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
+                                string strStatus = "Data Collection Successful on : " + strCurDateTime;
+                                WriteStatusintoRegistry(ComponentName, "GSuite", "AG_COMM", ComponentName, strStatus);
+                                WriteStatusintoRegistry(ComponentName, "GSuite", "DP_DB", "DP_DB", strCurDateTime);
                                 appDetails.nextPageToken = obj["nextPageToken"];
                                 if (appDetails.nextPageToken == "" || appDetails.nextPageToken == null)
                                 {
@@ -279,7 +279,7 @@ namespace Clouds
                             }
                             if (!restDrive.LastMethodSuccess)
                             {
-                                WriteErrorLogs(logFileName, "Start Audit fn. :- Rest Last method call failure  encountered for App: " + appDetails.AppName + ". Error text: " + restDrive.LastErrorText);
+                                WriteErrorLogs(strErrorFilePath, "Start Audit fn. :- Rest Last method call failure  encountered for App: " + appDetails.AppName + ". Error text: " + restDrive.LastErrorText);
                                 break;
                             }
                         }
@@ -296,7 +296,7 @@ namespace Clouds
                     strStartTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
                     if (strStartTime.Length > 0)
                     {
-                        File.WriteAllText(strDataDetailXMLPath, strStartTime);
+                        File.WriteAllText(strTimeStampFilePath, strStartTime);
                     }
                     Thread.Sleep(300000);
                     GC.Collect();
@@ -311,9 +311,9 @@ namespace Clouds
                 StopNotification(ComponentName);
                 return false;
             }
-            if (File.Exists(strDataDetailXMLPath))
+            if (File.Exists(strTimeStampFilePath))
             {
-                File.Delete(strDataDetailXMLPath);
+                File.Delete(strTimeStampFilePath);
             }
             StopNotification(ComponentName);
                 return true;
@@ -339,22 +339,19 @@ namespace Clouds
                 strReturnValue = "Error: Got Null Output File Path";
                 return strReturnValue;
             }
-            string logFileName = outFolderPath;
-            long ticks = DateTime.Now.Ticks;
-            string sep0 = "\\";
-            string LogPath = logFileName + sep0 + ticks.ToString();
+            string LogPath = outFolderPath + "\\" + DateTime.Now.Ticks.ToString();
             if (!Directory.Exists(LogPath))
             {
                 Directory.CreateDirectory(LogPath);
             }
             string strEnumerateFlagFile = LogPath + "\\DeleteFlag.txt";
-            string strDataDetailXMLPath = LogPath + "\\TimeFile.txt";
+            string strTimeFilePath = LogPath + "\\TimeFile.txt";
 
             string strStartTime = DateTime.UtcNow.AddHours(-3).AddMinutes(-10).ToString("yyyy-MM-ddTHH:mm:ssZ");
             string strEndTime = DateTime.UtcNow.AddMinutes(-10).ToString("yyyy-MM-ddTHH:mm:ssZ");
-            File.AppendAllText(strDataDetailXMLPath, strStartTime);
-            File.AppendAllText(strDataDetailXMLPath, "\r\n");
-            File.AppendAllText(strDataDetailXMLPath, strEndTime);
+            File.AppendAllText(strTimeFilePath, strStartTime);
+            File.AppendAllText(strTimeFilePath, "\r\n");
+            File.AppendAllText(strTimeFilePath, strEndTime);
             if (pingCloud() != IPStatus.Success)
             {
                 strReturnValue = "Error: Failed to ping GSuite";
@@ -424,10 +421,10 @@ namespace Clouds
                 restDrive.SetAuthGoogle(auth);
 
                 #region Enumeatre login activity
-                bool flag = true;
+                bool bLoop = true;
                 string nextPageToken = "";
 
-                while (flag)
+                while (bLoop)
                 {
                     string strAPIURI = "";
                     if (nextPageToken == "")
@@ -466,12 +463,12 @@ namespace Clouds
                         nextPageToken = obj["nextPageToken"];
                         if (nextPageToken == "" || nextPageToken == null)
                         {
-                            flag = false;
+                            bLoop = false;
                         }
                     }
                     else
                     {
-                        flag = false;
+                        bLoop = false;
                     }
                     if (!restDrive.LastMethodSuccess)
                     {
@@ -482,10 +479,10 @@ namespace Clouds
                 }
                 #endregion
                 #region Enumerate calendar activity
-                flag = true;
+                bLoop = true;
                 nextPageToken = "";
 
-                while (flag)
+                while (bLoop)
                 {
                     string strAPIURI = "";
                     if (nextPageToken == "")
@@ -524,12 +521,12 @@ namespace Clouds
                         nextPageToken = obj["nextPageToken"];
                         if (nextPageToken == "" || nextPageToken == null)
                         {
-                            flag = false;
+                            bLoop = false;
                         }
                     }
                     else
                     {
-                        flag = false;
+                        bLoop = false;
                     }
                     if (!restDrive.LastMethodSuccess)
                     {
@@ -631,7 +628,6 @@ namespace Clouds
         public void TwoStepVerification(ref GoogleDriveArg ObjGoogleDriveArg)
         {
             Chilkat.OAuth2 oauth2 = new Chilkat.OAuth2();
-            ErrorDetail objErr = new ErrorDetail();
             ObjGoogleDriveArg.ObjError = new ErrorDetail();
             ObjGoogleDriveArg.ObjError.strErrorMessage = "Success";
             try
@@ -711,8 +707,6 @@ namespace Clouds
                 // The wait may end without a sign-in: no access token then means failure too.
                 if (oauth2.LastMethodSuccess != true || oauth2.AccessToken == "" || oauth2.AccessToken == null)
                 {
-                    objErr.bIsSuccess = false;
-                    objErr.strErrorMessage = oauth2.LastErrorText;
                     ObjGoogleDriveArg.ObjError.strErrorMessage = oauth2.LastErrorText;
                     oauth2.Dispose();
                     return;
@@ -818,13 +812,13 @@ namespace Clouds
                                             if (restDrive.ResponseStatusCode == 200)
                                             {
                                                 dynamic obj = Newtonsoft.Json.JsonConvert.DeserializeObject(strGetResponse);
-                                                var eventDetails = obj["users"];
-                                                foreach (var item in eventDetails)
+                                                var users = obj["users"];
+                                                foreach (var item in users)
                                                 {
-                                                    UserDetails objReportsActDetails = new UserDetails() { primaryEmail = item["primaryEmail"] };
+                                                    UserDetails objUserDetails = new UserDetails() { primaryEmail = item["primaryEmail"] };
                                                     if (item["suspended"] == "False")
                                                     {
-                                                        lstUserDetails.Add(objReportsActDetails);
+                                                        lstUserDetails.Add(objUserDetails);
                                                         strTotalAccCount = lstUserDetails.Count.ToString();
                                                     }
                                                 }
