@@ -24,7 +24,7 @@ namespace Clouds
         public string Password { get; set; }
 
         public string ClientID { get; set; }
-        public string ClientSecreat { get; set; }
+        public string ClientSecret { get; set; }
 
         public string Token { get; set; }
 

@@ -126,7 +126,7 @@ namespace Clouds
                 GoogleDriveArg objGoogleDriveArg = new GoogleDriveArg();
                 objGoogleDriveArg.DomainName = DomainName;
                 objGoogleDriveArg.ClientID = ClientID;
-                objGoogleDriveArg.ClientSecreat = ClientSecretKey;
+                objGoogleDriveArg.ClientSecret = ClientSecretKey;
                 objGoogleDriveArg.StartTime = strStartTime;
 
                 Chilkat.AuthGoogle auth = new Chilkat.AuthGoogle();
@@ -390,7 +390,7 @@ namespace Clouds
                 GoogleDriveArg objGoogleDriveArg = new GoogleDriveArg();
                 objGoogleDriveArg.DomainName = strDomainName;
                 objGoogleDriveArg.ClientID = strClientID;
-                objGoogleDriveArg.ClientSecreat = strSecretKey;
+                objGoogleDriveArg.ClientSecret = strSecretKey;
                 Chilkat.AuthGoogle auth = new Chilkat.AuthGoogle();
                 CTokenAuth objTokenAuth = new CTokenAuth();
                 objGoogleDriveArg.RefreshToken = strRefreshToken;
@@ -584,7 +584,7 @@ namespace Clouds
             }
             GoogleDriveArg objGoogleDriveArg = new GoogleDriveArg();
             objGoogleDriveArg.ClientID = strClientID;
-            objGoogleDriveArg.ClientSecreat = strSecretKey;
+            objGoogleDriveArg.ClientSecret = strSecretKey;
             try
             {
                 Chilkat.Global glob = new Chilkat.Global();
@@ -649,7 +649,7 @@ namespace Clouds
                 oauth2.AuthorizationEndpoint = "https://accounts.google.com/o/oauth2/v2/auth";
                 oauth2.TokenEndpoint = "https://www.googleapis.com/oauth2/v4/token";
                 oauth2.ClientId = ObjGoogleDriveArg.ClientID;
-                oauth2.ClientSecret = ObjGoogleDriveArg.ClientSecreat;
+                oauth2.ClientSecret = ObjGoogleDriveArg.ClientSecret;
                 oauth2.CodeChallenge = true;
                 oauth2.CodeChallengeMethod = "S256";
                 oauth2.Scope = "https://www.googleapis.com/auth/admin.reports.audit.readonly+https://www.googleapis.com/auth/admin.directory.user+" +
@@ -790,7 +790,7 @@ namespace Clouds
                                 GoogleDriveArg objGoogleDriveArg = new GoogleDriveArg();
                                 objGoogleDriveArg.DomainName = strDomainName;
                                 objGoogleDriveArg.ClientID = strClientID;
-                                objGoogleDriveArg.ClientSecreat = strSecretKey;
+                                objGoogleDriveArg.ClientSecret = strSecretKey;
                                 Chilkat.AuthGoogle auth = new Chilkat.AuthGoogle();
                                 CTokenAuth objTokenAuth = new CTokenAuth();
                                 objGoogleDriveArg.RefreshToken = strRefreshToken;
@@ -969,7 +969,7 @@ namespace Clouds
 
                 WebRequest WebReq = WebRequest.Create(@"https://www.googleapis.com/oauth2/v4/token");
                 WebReq.Method = "POST";
-                string Param = "grant_type=refresh_token&client_id=" + ObjGoogleDriveArg.ClientID + "&client_secret=" + ObjGoogleDriveArg.ClientSecreat
+                string Param = "grant_type=refresh_token&client_id=" + ObjGoogleDriveArg.ClientID + "&client_secret=" + ObjGoogleDriveArg.ClientSecret
                             + "&refresh_token=" + ObjGoogleDriveArg.RefreshToken;
                 byte[] byteArray = Encoding.UTF8.GetBytes(Param);
                 WebReq.ContentType = "application/x-www-form-urlencoded";
