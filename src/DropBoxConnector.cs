@@ -20,7 +20,7 @@ namespace Clouds
         private string m_TempFolderPath;
         
          private string strstartTime;     
-        private string lAuthenticationString;
+        private string m_AuthToken;
         #endregion
 
         public DropBoxConnector()
@@ -28,7 +28,7 @@ namespace Clouds
             m_bContinueAudit = true;
             m_TempFolderPath = "";
             strstartTime = DateTime.MinValue.ToString();
-            lAuthenticationString = "";
+            m_AuthToken = "";
         }
 
         #region IConnector Properties
@@ -136,7 +136,7 @@ namespace Clouds
                     }
 
                     //Parsing the Authentication string
-                    lAuthenticationString = AuthenticationString.Substring(21, AuthenticationString.IndexOf("</AuthenticationToken>") - 21);
+                    m_AuthToken = AuthenticationString.Substring(21, AuthenticationString.IndexOf("</AuthenticationToken>") - 21);
 
                     
 
@@ -198,22 +198,21 @@ namespace Clouds
                             }
 
                             JsonObject json = new JsonObject();
-                            json.AppendInt("limit", nLimitFiles);
-                            // Builds {"limit":1000,"time":{"start_time":...}}. The limit uses
-                            // nLimitFiles, which has the same value as nLimitRecords.
+                            json.AppendInt("limit", nLimitRecords);
+                            // Builds {"limit":1000,"time":{"start_time":...}}.
                             json.AddObjectAt(-1, "time");
 
 
                             // Go to the object 
-                            JsonObject json2 = json.ObjectAt(json.Size - 1);
-                            json2.AddStringAt(-1, "start_time", strstartTime);
+                            JsonObject jsonTime = json.ObjectAt(json.Size - 1);
+                            jsonTime.AddStringAt(-1, "start_time", strstartTime);
 
 
 
 
                             //  Add some request headers
                             lRest.AddHeader("Content-Type", "application/json");
-                            lRest.AddHeader("Authorization", "Bearer " + lAuthenticationString);
+                            lRest.AddHeader("Authorization", "Bearer " + m_AuthToken);
 
 
 
@@ -287,8 +286,8 @@ namespace Clouds
                                 lJsonObj.Load(JSONOpString);
                                 lJsonObj.EmitCompact = false;
 
-                                int size_ = lJsonObj.SizeOfArray("events");
-                                if (size_ > 0)
+                                int nEventCount = lJsonObj.SizeOfArray("events");
+                                if (nEventCount > 0)
                                 {
 
                                     // A new timestamped folder is opened on the first batch and
@@ -553,14 +552,11 @@ namespace Clouds
             string delFileFlag = tempFolderPath + "\\DeleteFlag.txt";
             string strTimeFile = tempFolderPath + "\\TimeFile.txt";
 
-            DateTime dtCurTime = DateTime.UtcNow;
-            DateTime dtstart = dtCurTime.AddHours(-1);
-            dtstart = dtstart.AddMinutes(-10);
+            DateTime dtstart = DateTime.UtcNow.AddHours(-1).AddMinutes(-10);
             string time_from = dtstart.ToString("yyyy-MM-ddTHH:mm:ssZ");
 
-            DateTime dtcurTime = DateTime.UtcNow;
-            dtcurTime = dtcurTime.AddMinutes(-10);
-            string time_to = dtcurTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            DateTime dtend = DateTime.UtcNow.AddMinutes(-10);
+            string time_to = dtend.ToString("yyyy-MM-ddTHH:mm:ssZ");
 
             try
             {
@@ -610,14 +606,14 @@ namespace Clouds
                         }
 
                         JsonObject json = new JsonObject();
-                        json.AppendInt("limit", nLimitFiles);
+                        json.AppendInt("limit", nLimitRecords);
                         json.AddObjectAt(-1, "time");
 
 
                         // Go to the object 
-                        JsonObject json2 = json.ObjectAt(json.Size - 1);
-                        json2.AddStringAt(-1, "start_time", time_from);
-                        json2.AddStringAt(-1, "end_time", time_to);
+                        JsonObject jsonTime = json.ObjectAt(json.Size - 1);
+                        jsonTime.AddStringAt(-1, "start_time", time_from);
+                        jsonTime.AddStringAt(-1, "end_time", time_to);
 
 
 
@@ -663,8 +659,8 @@ namespace Clouds
                             lJsonObj.Load(JSONOpString);
                             lJsonObj.EmitCompact = false;
 
-                            int size_ = lJsonObj.SizeOfArray("events");
-                            if (size_ > 0)
+                            int nEventCount = lJsonObj.SizeOfArray("events");
+                            if (nEventCount > 0)
                             {
                                 if (!Directory.Exists(tempFolderPath))
                                 {
