@@ -453,12 +453,6 @@ namespace Chilkat
             return LoadXml(autoTrim ? sb.GetAsString().Trim() : sb.GetAsString());
         }
 
-        public string GetAttrValue(string name)
-        {
-            XAttribute attribute = m_root.Attributes().FirstOrDefault(a => a.Name.LocalName == name);
-            return attribute == null ? null : attribute.Value;
-        }
-
         public string GetChildContent(string tagPath)
         {
             XElement element = Follow(tagPath);
